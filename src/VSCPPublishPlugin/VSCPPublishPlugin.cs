@@ -469,7 +469,7 @@ namespace VSCPPublishPlugin
             StreamWriter streamWriter = null;
             try
             {
-                var uri = new Uri("https://www.codeplex.com/services/ReleaseService.asmx");
+                var uri = new Uri(Environment.GetEnvironmentVariable("CODEPLEX_RELEASE_SERVICE_URL") ?? "https://www.codeplex.com/services/ReleaseService.asmx");
                 request = WebRequest.Create(uri) as HttpWebRequest;
                 request.Method = "POST";
                 request.ContentType = "text/xml;charset=\"utf-8\"";

@@ -201,6 +201,8 @@ namespace VSCPPublishPlugin.Tests
             Assert.True(ProfileConfigForm.LoadProfileSettingsByName("Nope") == ProfileSettings.Empty);
             Assert.Contains("name", message);
             Assert.True(needReload);
+            string file = Path.Combine(System.Environment.GetFolderPath(System.Environment.SpecialFolder.ApplicationData), "VSCPPublishPlugin", "Profiles.xml");
+            Assert.DoesNotContain("secret", File.ReadAllText(file));
         }
 
         [Fact]
@@ -262,7 +264,7 @@ namespace VSCPPublishPlugin.Tests
         }
 
         [Fact]
-        public void Publish_StopsAtAMissingOrInvalidProfileAndAtARefusal()
+        public void Publish_StopsAtAMissingOrInvalidProfileAMissingArchiverAndARefusal()
         {
             ProfileSettings invalid = Profile("Invalid", "invalidjob"), refused = Profile("Refused", "refusedjob");
             invalid.ReleaseName = invalid.ReleaseDescription = "";
@@ -278,6 +280,12 @@ namespace VSCPPublishPlugin.Tests
             Assert.False(Directory.Exists(Path.Combine(environment.ReleasesFolder, "invalidjob")));
 
             host.Invoke(cmdidProfilesListCombo, "Refused");
+            string path = System.Environment.GetEnvironmentVariable("PATH");
+            System.Environment.SetEnvironmentVariable("PATH", environment.ProjectFolder);
+            Assert.Throws<System.ComponentModel.Win32Exception>(() => host.Invoke(cmdidPublishButton, null));
+            System.Environment.SetEnvironmentVariable("PATH", path);
+            Assert.True(host.Status(cmdidPublishButton));
+
             host.Invoke(cmdidPublishButton, null);
             Assert.StartsWith("An exception occured while posting to CodePlex!", host.Messages.Last());
             Assert.DoesNotContain("Published to CodePlex!", host.Messages);

@@ -263,7 +263,14 @@ namespace VSCPPublishPlugin
                 }
                 string name = _currentProfileName;
                 var profile = ProfileConfigForm.LoadProfileSettingsByName(name);
-                DoPublish(profile);
+                try
+                {
+                    DoPublish(profile);
+                }
+                finally
+                {
+                    _inProcess = false;
+                }
             }
             else
             {
@@ -295,7 +302,14 @@ namespace VSCPPublishPlugin
                     {
                         string name = form.SelectedProfileName;
                         var profile = ProfileConfigForm.LoadProfileSettingsByName(name);
-                        DoPublish(profile);
+                        try
+                        {
+                            DoPublish(profile);
+                        }
+                        finally
+                        {
+                            _inProcess = false;
+                        }
                     }
                 }
             }

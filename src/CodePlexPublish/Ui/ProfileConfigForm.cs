@@ -3,6 +3,8 @@ using System.Collections.Generic;
 using System.Drawing;
 using System.IO;
 using System.Linq;
+using System.Security.Cryptography;
+using System.Text;
 using System.Windows.Forms;
 using System.Xml.Serialization;
 using CodePlex.WebServices.Client;
@@ -10,7 +12,8 @@ using CodePlex.WebServices.Client;
 namespace VSCPPublishPlugin.Ui
 {
 	/// <summary>
-	/// The Configure Profiles dialog, and the store of the saved profiles: one XML file in the user's application-data folder.
+	/// The Configure Profiles dialog, and the store of the saved profiles: one XML file in the user's application-data folder,
+	/// with each password encrypted for the current user.
 	/// </summary>
 	public class ProfileConfigForm : Form
 	{
@@ -26,7 +29,25 @@ namespace VSCPPublishPlugin.Ui
 			if (!File.Exists(ProfilesFile))
 				return new List<ProfileSettings>();
 			using (var stream = File.OpenRead(ProfilesFile))
-				return (List<ProfileSettings>)Serializer.Deserialize(stream);
+				return ((List<ProfileSettings>)Serializer.Deserialize(stream)).Select(p => { p.Password = Unprotect(p.Password); return p; }).ToList();
+		}
+
+		static string Protect(string password)
+		{
+			return Convert.ToBase64String(ProtectedData.Protect(Encoding.UTF8.GetBytes(password), null, DataProtectionScope.CurrentUser));
+		}
+
+		/// <summary>Decrypts a password that Protect gave; one that a profile file keeps unencrypted is taken as it is.</summary>
+		static string Unprotect(string password)
+		{
+			try
+			{
+				return Encoding.UTF8.GetString(ProtectedData.Unprotect(Convert.FromBase64String(password), null, DataProtectionScope.CurrentUser));
+			}
+			catch (Exception e) when (e is FormatException || e is CryptographicException)
+			{
+				return password;
+			}
 		}
 
 		public static string[] GetAllProfileNames()
@@ -192,7 +213,7 @@ namespace VSCPPublishPlugin.Ui
 		{
 			Directory.CreateDirectory(Path.GetDirectoryName(ProfilesFile));
 			using (var stream = File.Create(ProfilesFile))
-				Serializer.Serialize(stream, _profiles);
+				Serializer.Serialize(stream, _profiles.Select(p => { p.Password = Protect(p.Password); return p; }).ToList());
 			NeedReload = true;
 			_profileList.Items.Clear();
 			_profileList.Items.AddRange(GetAllProfileNames());

@@ -282,8 +282,9 @@ namespace VSCPPublishPlugin.Tests
             host.Invoke(cmdidProfilesListCombo, "Refused");
             string path = System.Environment.GetEnvironmentVariable("PATH");
             System.Environment.SetEnvironmentVariable("PATH", environment.ProjectFolder);
-            Assert.Throws<System.ComponentModel.Win32Exception>(() => host.Invoke(cmdidPublishButton, null));
+            Exception missingArchiver = Record.Exception(() => host.Invoke(cmdidPublishButton, null));
             System.Environment.SetEnvironmentVariable("PATH", path);
+            Assert.IsType<System.ComponentModel.Win32Exception>(missingArchiver);
             Assert.True(host.Status(cmdidPublishButton));
 
             host.Invoke(cmdidPublishButton, null);

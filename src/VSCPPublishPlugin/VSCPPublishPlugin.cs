@@ -75,23 +75,23 @@ namespace VSCPPublishPlugin
             OleMenuCommandService mcs = GetMenuService();
             if (null != mcs)
             {
-                CommandID publishCommandId = new CommandID(GuidList.CommandSetGuid, 259);
+                CommandID publishCommandId = new CommandID(GuidList.CommandSetGuid, (int)PackageCommandIDList.cmdidPublishButton);
                 PublishMenuCommand = new OleMenuCommand(new EventHandler(OnPublish), publishCommandId);
                 PublishMenuCommand.ParametersDescription = "$";
                 PublishMenuCommand.BeforeQueryStatus += new EventHandler(PublishMenuCommand_BeforeQueryStatus);
                 mcs.AddCommand(PublishMenuCommand);
 
-                CommandID configureCommandId = new CommandID(GuidList.CommandSetGuid, 260);
+                CommandID configureCommandId = new CommandID(GuidList.CommandSetGuid, (int)PackageCommandIDList.cmdidConfigureProfilesButton);
                 ConfigureMenuCommand = new OleMenuCommand(new EventHandler(OnConfigureProfiles), configureCommandId);
                 ConfigureMenuCommand.ParametersDescription = "$";
                 mcs.AddCommand(ConfigureMenuCommand);
 
-                CommandID profileComboMenuCommand = new CommandID(GuidList.CommandSetGuid, 257);
+                CommandID profileComboMenuCommand = new CommandID(GuidList.CommandSetGuid, (int)PackageCommandIDList.cmdidProfilesListCombo);
                 ProfileComboMenuCommand = new OleMenuCommand(new EventHandler(OnMenuProfilesListCombo), profileComboMenuCommand );
                 ProfileComboMenuCommand.ParametersDescription = "$";
                 mcs.AddCommand(ProfileComboMenuCommand);
 
-                CommandID profileGetListMenuCommand = new CommandID(GuidList.CommandSetGuid, 258);
+                CommandID profileGetListMenuCommand = new CommandID(GuidList.CommandSetGuid, (int)PackageCommandIDList.cmdidProfilesListComboGetList);
                 OleMenuCommand profileGetListMenuCommandObj = new OleMenuCommand(new EventHandler(OnMenuProfilesListComboGetList), profileGetListMenuCommand);
                 mcs.AddCommand(profileGetListMenuCommandObj);
             }

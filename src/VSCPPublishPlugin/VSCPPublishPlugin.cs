@@ -86,14 +86,14 @@ namespace VSCPPublishPlugin
                 ConfigureMenuCommand.ParametersDescription = "$";
                 mcs.AddCommand(ConfigureMenuCommand);
 
-                CommandID profileComboMenuCommand = new CommandID(GuidList.CommandSetGuid, (int)PackageCommandIDList.cmdidProfilesListCombo);
-                ProfileComboMenuCommand = new OleMenuCommand(new EventHandler(OnMenuProfilesListCombo), profileComboMenuCommand );
+                CommandID profileComboCommandId = new CommandID(GuidList.CommandSetGuid, (int)PackageCommandIDList.cmdidProfilesListCombo);
+                ProfileComboMenuCommand = new OleMenuCommand(new EventHandler(OnMenuProfilesListCombo), profileComboCommandId );
                 ProfileComboMenuCommand.ParametersDescription = "$";
                 mcs.AddCommand(ProfileComboMenuCommand);
 
-                CommandID profileGetListMenuCommand = new CommandID(GuidList.CommandSetGuid, (int)PackageCommandIDList.cmdidProfilesListComboGetList);
-                OleMenuCommand profileGetListMenuCommandObj = new OleMenuCommand(new EventHandler(OnMenuProfilesListComboGetList), profileGetListMenuCommand);
-                mcs.AddCommand(profileGetListMenuCommandObj);
+                CommandID profileGetListCommandId = new CommandID(GuidList.CommandSetGuid, (int)PackageCommandIDList.cmdidProfilesListComboGetList);
+                OleMenuCommand profileGetListMenuCommand = new OleMenuCommand(new EventHandler(OnMenuProfilesListComboGetList), profileGetListCommandId);
+                mcs.AddCommand(profileGetListMenuCommand);
             }
         }
 

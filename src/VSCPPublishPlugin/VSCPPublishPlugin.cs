@@ -443,7 +443,7 @@ namespace VSCPPublishPlugin
 
                 int localReleaseId;
 
-                var success = UploadClickOnceRelase(profile, publishZip, out localReleaseId);
+                var success = UploadClickOnceRelease(profile, publishZip, out localReleaseId);
 
                 File.Delete(publishZip);
 
@@ -462,7 +462,7 @@ namespace VSCPPublishPlugin
         }
 
 
-        private bool UploadClickOnceRelase(ProfileSettings profile, string zipFilePath, out int releaseId)
+        private bool UploadClickOnceRelease(ProfileSettings profile, string zipFilePath, out int releaseId)
         {
             string projectUrl = profile.CodePlexUrl;
             string releaseName = profile.ReleaseName;

@@ -261,8 +261,7 @@ namespace VSCPPublishPlugin
                     ShowMessage("Please select a profile to publish with.", "");
                     return;
                 }
-                string name = _currentProfileName;
-                var profile = ProfileConfigForm.LoadProfileSettingsByName(name);
+                var profile = ProfileConfigForm.LoadProfileSettingsByName(_currentProfileName);
                 try
                 {
                     DoPublish(profile);
@@ -300,8 +299,7 @@ namespace VSCPPublishPlugin
 
                     if (DialogResult.Yes == result)
                     {
-                        string name = form.SelectedProfileName;
-                        var profile = ProfileConfigForm.LoadProfileSettingsByName(name);
+                        var profile = ProfileConfigForm.LoadProfileSettingsByName(form.SelectedProfileName);
                         try
                         {
                             DoPublish(profile);
@@ -464,12 +462,9 @@ namespace VSCPPublishPlugin
 
         private bool UploadClickOnceRelease(ProfileSettings profile, string zipFilePath, out int releaseId)
         {
-            string projectUrl = profile.CodePlexUrl;
-            string releaseName = profile.ReleaseName;
-            string releaseDescription = profile.ReleaseDescription;
-            var soapRequest = GenerateSoapRequest(projectUrl,
-                                                  releaseName,
-                                                  releaseDescription,
+            var soapRequest = GenerateSoapRequest(profile.CodePlexUrl,
+                                                  profile.ReleaseName,
+                                                  profile.ReleaseDescription,
                                                   profile.ReleaseDate ?? DateTime.Now,
                                                   profile.ReleaseStatus,
                                                   profile.IsDefaultRelease,
@@ -494,8 +489,7 @@ namespace VSCPPublishPlugin
                 streamWriter.Flush();
 
                 response = request.GetResponse() as HttpWebResponse;
-                var sr = new StreamReader(response.GetResponseStream());
-                responseXml = sr.ReadToEnd();
+                responseXml = new StreamReader(response.GetResponseStream()).ReadToEnd();
             }
             catch (WebException webException)
             {
@@ -530,8 +524,7 @@ namespace VSCPPublishPlugin
                                            string password,
                                            string zipFilePath)
         {
-            byte[] readFile = File.ReadAllBytes(zipFilePath);
-            string base64Binary = Convert.ToBase64String(readFile);
+            string base64Binary = Convert.ToBase64String(File.ReadAllBytes(zipFilePath));
 
             string strDate = null;
             if (releaseDate.HasValue)
@@ -539,7 +532,7 @@ namespace VSCPPublishPlugin
                 strDate = releaseDate.Value.ToString("dd MMMM, yyyy");
             }
 
-            string xmlTemplate = string.Format(@"<?xml version='1.0' encoding='utf-8'?>
+            return string.Format(@"<?xml version='1.0' encoding='utf-8'?>
 <soap12:Envelope xmlns:xsi='http://www.w3.org/2001/XMLSchema-instance' xmlns:xsd='http://www.w3.org/2001/XMLSchema' xmlns:soap12='http://www.w3.org/2003/05/soap-envelope'>
   <soap12:Body>
 	<CreateClickOnceRelease xmlns='http://www.codeplex.com/services/ReleaseService/v1.0'>
@@ -566,8 +559,6 @@ namespace VSCPPublishPlugin
                 base64Binary,
                 System.Security.SecurityElement.Escape(username),
                 System.Security.SecurityElement.Escape(password));
-
-            return xmlTemplate;
         }
 
         private Properties GetPublishPropertiesForProject(Project project)

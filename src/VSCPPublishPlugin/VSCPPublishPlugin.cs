@@ -36,7 +36,7 @@ namespace VSCPPublishPlugin
     // This line is needed to register a proper registry hive
     [Guid(GuidList.PackageGuidString)]
     // this one register the package at IDE start-up
-    [ProvideAutoLoad("f1536ef8-92ec-443c-9ed7-fdadf150da82")]
+    [ProvideAutoLoad(UIContextGuids80.SolutionExists)]
     public sealed class VSCPPublishPluginPackage : Package
     {
         internal DTE GetDTE()

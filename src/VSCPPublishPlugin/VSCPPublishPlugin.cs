@@ -262,14 +262,7 @@ namespace VSCPPublishPlugin
                     return;
                 }
                 var profile = ProfileConfigForm.LoadProfileSettingsByName(_currentProfileName);
-                try
-                {
-                    DoPublish(profile);
-                }
-                finally
-                {
-                    _inProcess = false;
-                }
+                PublishWith(profile);
             }
             else
             {
@@ -300,14 +293,7 @@ namespace VSCPPublishPlugin
                     if (DialogResult.Yes == result)
                     {
                         var profile = ProfileConfigForm.LoadProfileSettingsByName(form.SelectedProfileName);
-                        try
-                        {
-                            DoPublish(profile);
-                        }
-                        finally
-                        {
-                            _inProcess = false;
-                        }
+                        PublishWith(profile);
                     }
                 }
             }
@@ -332,6 +318,21 @@ namespace VSCPPublishPlugin
                 return retval;
 
             return true;
+        }
+
+        /// <summary>
+        /// Publishes with the profile; Publish is enabled again however DoPublish ends.
+        /// </summary>
+        private void PublishWith(ProfileSettings profile)
+        {
+            try
+            {
+                DoPublish(profile);
+            }
+            finally
+            {
+                _inProcess = false;
+            }
         }
 
         private void DoPublish(ProfileSettings profile)
